@@ -36,14 +36,14 @@ public class SavePanelScript : MonoBehaviour {
 	}
 	public void readautosave()	{
 		string d = "";
-		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave", ref d))
+		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave", out d))
 			SaveLevelSystemPlugin.ReadObjects("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave");
 	}
 	public void readoldfile()	{
 		string d = "";
 		// This reads by the active scene name, not by GetCurrentLevelName, so it only finds a
 		// "WristSave" file stored under the scene's name.
-		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave", ref d))
+		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave", out d))
 			SaveLevelSystemPlugin.ReadObjects("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave");
 	}
 }

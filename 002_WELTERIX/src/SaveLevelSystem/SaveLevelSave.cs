@@ -21,11 +21,11 @@ namespace WELTERIX.SaveLevelSystem
         /// <summary>
         /// None is 0, the default for an unset field.
         /// </summary>
-        [XmlElement]
+        [XmlEnum]
         None = 0,
-        [XmlElement]
+        [XmlEnum]
         LeftHand = 1,
-        [XmlElement]
+        [XmlEnum]
         RightHand = 2
     }
 
@@ -36,19 +36,19 @@ namespace WELTERIX.SaveLevelSystem
     [Serializable]
     public enum SaveObject_EquipmentType
     {
-        [XmlElement]
+        [XmlEnum]
         FireArm,
-        [XmlElement]
+        [XmlEnum]
         FireArmMagazine,
-        [XmlElement]
+        [XmlEnum]
         FireArmClip,
-        [XmlElement]
+        [XmlEnum]
         SpeedLoader,
-        [XmlElement]
+        [XmlEnum]
         FireArmAttachment,
-        [XmlElement]
+        [XmlEnum]
         FireArmRound,
-        [XmlElement]
+        [XmlEnum]
         Other = 99
     }
 }

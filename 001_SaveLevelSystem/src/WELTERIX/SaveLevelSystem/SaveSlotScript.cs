@@ -54,7 +54,7 @@ namespace WELTERIX.SaveLevelSystem {
 			string d = "";
 			// When the save is valid, d holds the file path, and its last write time is shown as
 			// the save date.
-			if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", IsPlayerOnly == false ? LevelName : "PlayerSuitSavedFiles", slotname, ref d))	{
+			if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", IsPlayerOnly == false ? LevelName : "PlayerSuitSavedFiles", slotname, out d))	{
 				SlotName.color = Color.green;
 				ReadButton.SetActive(true);
 				FileInfo f = new FileInfo(d);

@@ -9,8 +9,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using FistVR;
 using UnityEngine.SceneManagement;
-using Valve.VR;
-using Valve.VR.InteractionSystem;
 using System.Xml.Serialization;
 using Sodalite;
 using Sodalite.Api;

@@ -1,0 +1,90 @@
+// Stand-in for the BepInEx mod loader (BepInEx, BepInEx.Bootstrap, BepInEx.Configuration): the
+// plug-in base class and attributes, and the loader's part, Chainloader.LoadPlugins, which adds the
+// plug-ins of given assemblies to one object kept across scene loads, dependencies first.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace BepInEx
+{
+    public abstract class BaseUnityPlugin : MonoBehaviour { }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID, Name, Version;
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public string DependencyGUID;
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) => this.DependencyGUID = DependencyGUID;
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInProcess : Attribute
+    {
+        public BepInProcess(string ProcessName) { }
+    }
+
+    public static class Paths
+    {
+        /// <summary>The loader's config folder; the host sets it.</summary>
+        public static string ConfigPath;
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata;
+        public BaseUnityPlugin Instance;
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
+
+        /// <summary>
+        /// Adds each plug-in class of the assemblies (those with BepInPlugin) as a component of the
+        /// loader's object, after the plug-ins it depends on; one whose dependency is missing is skipped.
+        /// </summary>
+        public static void LoadPlugins(params Assembly[] assemblies)
+        {
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            var pending = assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            for (bool loaded = true; loaded;)
+            {
+                loaded = false;
+                foreach (Type type in pending.ToList())
+                {
+                    if (!type.GetCustomAttributes<BepInDependency>().All(d => PluginInfos.ContainsKey(d.DependencyGUID))) continue;
+                    BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)manager.AddComponent(type) };
+                    pending.Remove(type);
+                    loaded = true;
+                }
+            }
+            foreach (Type type in pending) Console.WriteLine("BepInEx: " + type.Name + " skipped, a dependency is missing.");
+        }
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public class ConfigEntry<T>
+    {
+        public T Value { get; set; }
+    }
+}
