@@ -1,6 +1,6 @@
 // Stand-in for the BepInEx mod loader (BepInEx, BepInEx.Bootstrap, BepInEx.Configuration): the
 // plug-in base class and attributes, and the loader's part, Chainloader.LoadPlugins, which adds the
-// plug-ins of given assemblies to one object kept across scene loads, dependencies first.
+// given plug-in classes to one object kept across scene loads, dependencies first.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,15 +55,20 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
 
+        private static GameObject Manager;
+
         /// <summary>
-        /// Adds each plug-in class of the assemblies (those with BepInPlugin) as a component of the
-        /// loader's object, after the plug-ins it depends on; one whose dependency is missing is skipped.
+        /// Adds each plug-in class (one with BepInPlugin) as a component of the loader's object,
+        /// after the plug-ins it depends on; one whose dependency is missing is skipped.
         /// </summary>
-        public static void LoadPlugins(params Assembly[] assemblies)
+        public static void LoadPlugins(params Type[] pluginTypes)
         {
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            var pending = assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            if (!Manager)
+            {
+                Manager = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(Manager);
+            }
+            var pending = pluginTypes.ToList();
             for (bool loaded = true; loaded;)
             {
                 loaded = false;
@@ -71,7 +76,7 @@ namespace BepInEx.Bootstrap
                 {
                     if (!type.GetCustomAttributes<BepInDependency>().All(d => PluginInfos.ContainsKey(d.DependencyGUID))) continue;
                     BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)manager.AddComponent(type) };
+                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)Manager.AddComponent(type) };
                     pending.Remove(type);
                     loaded = true;
                 }
