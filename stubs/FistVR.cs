@@ -341,7 +341,11 @@ namespace FistVR
     public class FVRFireArmMagazine : FVRRoundHolder
     {
         public bool IsIntegrated;
-        public void ForceEmpty() => m_numRounds = 0;
+        public void ForceEmpty()
+        {
+            m_numRounds = 0;
+            Array.Clear(LoadedRounds, 0, LoadedRounds.Length);
+        }
         public void Load(FVRFireArm fireArm)
         {
             MountUnder(fireArm.transform);
