@@ -20,6 +20,7 @@ public class PatchTests
 
         SaveLevelSystemPlugin.SaveObjects("SystemDebug", "DefaultProfile", World.Level, "Special", false, true);
         World.Read(World.File("Special"));
+        World.Flush();
         var patch = EF.Essential.Tools.XMLHelper.ReadXML<DefaultPatch.SaveObject_DefaultPatchExternThings>(World.File("Special_DP"));
         Assert.Equal(2, patch.Items.Count);
         Assert.Equal((true, (int)AP), (patch.Items[0].LeverAction_HasRoundInChamber2, patch.Items[0].LeverAction_Chamber2RoundClass));
