@@ -98,7 +98,7 @@ public class PanelTests
         Host.RunFrames(1);
         var buttons = loader.GetComponentsInChildren<LevelButtonScript>();
         Assert.Equal(offered, string.Join(",", buttons.Select(b => b.TargetMapName.text)));
-        Assert.All(buttons, b => Assert.NotNull(b.TargetMapIcon.sprite));
+        Assert.All(buttons, b => Assert.Same(AtlasPlugin.CustomSceneInfos.Single(i => i.DisplayName == b.TargetMapName.text).ThumbnailSprite, b.TargetMapIcon.sprite));
 
         loader.LoadLevel();
         Assert.Equal(from, SceneManager.GetActiveScene().name);
