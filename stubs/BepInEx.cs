@@ -14,13 +14,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public string GUID;
+        public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -44,7 +39,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
     }
 }
@@ -75,8 +69,7 @@ namespace BepInEx.Bootstrap
                 foreach (Type type in pending.ToList())
                 {
                     if (!type.GetCustomAttributes<BepInDependency>().All(d => PluginInfos.ContainsKey(d.DependencyGUID))) continue;
-                    BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
-                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)Manager.AddComponent(type) };
+                    PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Instance = (BaseUnityPlugin)Manager.AddComponent(type) };
                     pending.Remove(type);
                     loaded = true;
                 }
