@@ -87,7 +87,7 @@ public static class Host
         return layout;
     }
 
-    private static T Item<T>(string id) where T : FVRPhysicalObject
+    public static T Item<T>(string id) where T : FVRPhysicalObject
     {
         var item = Engine.MakePrefab(new GameObject(id)).AddComponent<T>();
         item.ObjectWrapper = new FVRObject { ItemID = id, Prefab = item.gameObject };
@@ -95,7 +95,7 @@ public static class Host
         return item;
     }
 
-    private static void Round(string id, FireArmRoundType type, FireArmRoundClass roundClass)
+    public static void Round(string id, FireArmRoundType type, FireArmRoundClass roundClass)
     {
         var round = Item<FVRFireArmRound>(id);
         round.RoundType = type;

@@ -239,6 +239,7 @@ namespace FistVR
     public class SingleActionRevolver : FVRFireArm
     {
         public SingleActionRevolverCylinder Cylinder;
+        public override void SetLoadedChambers(List<FireArmRoundClass> rounds) => Fill(Cylinder.Chambers, rounds);
     }
 
     public class SingleActionRevolverCylinder : MonoBehaviour
@@ -249,6 +250,7 @@ namespace FistVR
     public class BreakActionWeapon : FVRFireArm
     {
         public BreakActionBarrel[] Barrels = new BreakActionBarrel[0];
+        public override void SetLoadedChambers(List<FireArmRoundClass> rounds) => Fill(Barrels.Select(b => b.Chamber).ToList(), rounds);
 
         [Serializable]
         public class BreakActionBarrel

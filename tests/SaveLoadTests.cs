@@ -105,13 +105,19 @@ public class SaveLoadTests
         Host.Spawn<Suppressor>("Suppressor", Vector3.zero).AttachToMount(rifle.AttachmentMounts[0], false);
         var fired = Host.Spawn<FVRFireArmRound>("9mm_FMJ", Vector3.zero);
         fired.FiredRenderer.enabled = true;
+        Host.Round("12g_Buckshot", FireArmRoundType.a12g_Shotgun, Buckshot);
+        var prefab = Host.Item<BreakActionWeapon>("Shotgun");
+        prefab.RoundType = FireArmRoundType.a12g_Shotgun;
+        prefab.Barrels = new[] { new BreakActionWeapon.BreakActionBarrel(), new BreakActionWeapon.BreakActionBarrel() };
+        var shotgun = Host.Spawn<BreakActionWeapon>("Shotgun", Vector3.zero);
+        shotgun.Barrels[0].Chamber.SetRound(World.Round(FireArmRoundType.a12g_Shotgun, Buckshot), false);
         SaveLevelSystemPlugin.SaveObjects(Mod, Profile, World.Level, "Scene", false, true);
         SaveLevelSystemPlugin.SaveObjects(Mod, Profile, World.Level, "Player", true, false);
         World.Read(World.File("Scene"));
         World.Read(World.File("Player"));
         World.Flush();
         SaveLevelSystemPlugin.ReadObjects(Mod, Profile, World.Level, "Missing");
-        Assert.Equal(new FVRPhysicalObject[] { held, rifle, fired }, World.Roots());
+        Assert.Equal(new FVRPhysicalObject[] { held, rifle, fired, shotgun }, World.Roots());
 
         SaveLevelSystemPlugin.ReadObjects(Mod, Profile, World.Level, "Scene");
         Assert.Same(held, World.One<Handgun>("Pistol"));
@@ -119,6 +125,10 @@ public class SaveLoadTests
         Assert.NotSame(rifle, newRifle);
         Assert.Same(newRifle.AttachmentMounts[0], newRifle.AttachmentMounts[0].AttachmentsList.Single().curMount);
         Assert.Empty(World.Roots().OfType<FVRFireArmRound>());
+        var newShotgun = World.One<BreakActionWeapon>("Shotgun");
+        Assert.NotSame(shotgun, newShotgun);
+        Assert.Equal(Buckshot, newShotgun.Barrels[0].Chamber.GetRound().RoundClass);
+        Assert.False(newShotgun.Barrels[1].Chamber.IsFull);
 
         GM.Options.QuickbeltOptions.QuickbeltPreset = 1;
         GM.CurrentPlayerBody.ConfigureQuickbelt(1);
