@@ -1358,7 +1358,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
 
         /// <summary>
         /// Spawns one record and its children in this order: flags, the contents that depend on the
-        /// type, belt items, attachments, the external event, then placement into a slot or hand.
+        /// type, the external event, belt items, attachments, then placement into a slot or hand.
         /// Children receive the new object as Parent. An exception skips the rest of this object,
         /// but the parts already spawned stay in the scene.
         /// </summary>
@@ -1601,6 +1601,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 }
 
 
+                //External spawn event
+                SpawnOneObjectEvent(pObject);
+
                 //Set quickbelt
                 if (Info.QuickBeltItems != null)
                 {
@@ -1625,9 +1628,6 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         SpawnItemsFormSaveObject(item, pObject);
                     }
                 }
-
-                //External spawn event
-                SpawnOneObjectEvent(pObject);
 
                 //Spawn method
                 //1. Attach to player
