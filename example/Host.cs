@@ -180,21 +180,23 @@ public static class Host
 
     public static void Press(string wristButton) => WristMenuAPI.Buttons.First(b => b.Text == wristButton).OnClick(WristMenu, new ButtonClickEventArgs());
 
-    /// <summary>Runs frames until the XML file can be read whole; false after ten seconds.</summary>
+    /// <summary>Runs frames until the XML file can be read whole; false after ten seconds.
+    /// An empty file is left alone: the writer may not hold its lock yet, and opening it then makes the write fail.</summary>
     public static bool WaitForFile(string path)
     {
         for (int i = 0; i < 1000; i++)
         {
             try
             {
-                new XmlDocument().Load(path);
-                return true;
+                if (new System.IO.FileInfo(path).Length > 0)
+                {
+                    new XmlDocument().Load(path);
+                    return true;
+                }
             }
-            catch (Exception)
-            {
-                Engine.RunFrame(0.01f);
-                Thread.Sleep(10);
-            }
+            catch (Exception) { }
+            Engine.RunFrame(0.01f);
+            Thread.Sleep(10);
         }
         return false;
     }
