@@ -163,9 +163,14 @@ public class SaveLoadTests
             Assert.Equal(GM.CurrentPlayerBody.LeftHand.name, magPalm.QBList[1].name);
             Assert.All(magPalm.QBList, slot => Assert.True(slot.IsPlayer));
             Assert.Equal(6, magPalm.QBList.Count);
+
+            GM.CurrentPlayerBody.QuickbeltSlots.Add(null);
+            SaveLevelSystemPlugin.ReadObjects(Mod, Profile, World.Level, "Palm");
+            Assert.True(magPalm.Hooked);
         }
         finally
         {
+            GM.CurrentPlayerBody.QuickbeltSlots.Remove(null);
             Object.Destroy(Chainloader.PluginInfos["maiq.BetterHands"].Instance);
             Chainloader.PluginInfos.Remove("maiq.BetterHands");
             foreach (var slot in GM.CurrentPlayerBody.QuickbeltSlots.Where(s => s.transform.parent != GM.CurrentPlayerBody.Torso).ToList())
@@ -183,6 +188,7 @@ public class SaveLoadTests
         var mag = Host.Spawn<FVRFireArmMagazine>("PistolMag", Vector3.zero);
         mag.SetQuickBeltSlot(World.PlayerSlot(3));
         GM.Options.QuickbeltOptions.QuickbeltHandedness = 1;
+        GM.CurrentPlayerBody.QuickbeltSlots.Insert(0, null);
 
         SaveLevelSystemPlugin.ForBH_ConfigureQuickbelt(1);
 

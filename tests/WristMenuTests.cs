@@ -52,7 +52,14 @@ public class WristMenuTests
     public void TimedAutosaveWritesOverFramesAfterTheDelayUnlessPausedOrReset()
     {
         World.Begin();
-        for (int i = 0; i < 40; i++) Host.Spawn<FVRFireArmMagazine>("PistolMag", new Vector3(i, 0, 0));
+        for (int i = 0; i < 59; i++) Host.Spawn<FVRFireArmMagazine>("PistolMag", new Vector3(i, 0, 0));
+        var rack = new GameObject("Rack");
+        for (int i = 0; i < 2; i++)
+        {
+            var pistol = Host.Spawn<Handgun>("Pistol", Vector3.zero);
+            pistol.transform.SetParent(rack.transform);
+            World.Hand(i).ForceSetInteractable(pistol);
+        }
         SaveLevelSystemPlugin.SetAutoSaveProperty(false, true, false, 1f, "SystemDebug", "DefaultProfile", World.Level, "Timed", true, true, 4000f);
         Assert.True(SaveLevelSystemPlugin.GetAutoSaveStat());
         string file = World.File("Timed");
@@ -61,7 +68,7 @@ public class WristMenuTests
         World.Flush();
         Assert.False(File.Exists(file));
         Host.RunFrames(1, 0.25f);
-        Assert.Equal(40, World.Read(file).Items.Count);
+        Assert.Equal(61, World.Read(file).Items.Count);
         File.Delete(file);
 
         Host.WristMenu.ActivateOnHand(World.Hand(0));

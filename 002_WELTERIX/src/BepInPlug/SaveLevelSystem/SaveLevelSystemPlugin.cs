@@ -114,9 +114,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
             {
                 // Each frame runs up to 30 rounds. Each round removes at most one root object from
                 // the front and stores at most one player item and one scene item. With 300 roots,
-                // scanning therefore takes 10 frames. Items still queued after the last root is
-                // scanned are not drained further, because the write below starts as soon as the
-                // root list is empty.
+                // scanning therefore takes 10 frames. The write below waits until the roots are
+                // scanned and the queued items of each saved kind are stored.
                 for (int i = 0; i < 30; i++)
                 {
                     //Process going
@@ -189,7 +188,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 }
 
                 //Finish quality detect
-                if (MFS_CurrentRootObject.Count>0)
+                if (MFS_CurrentRootObject.Count>0 || (MFS_SavePlayer && MFS_PlayerObjectList.Count > 0) || (MFS_SaveSceneObjects && MFS_SceneObjectList.Count > 0))
                 {
                     return;
                 }
@@ -413,7 +412,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 // yet been visited.
                 for (int i = GM.CurrentPlayerBody.QuickbeltSlots.Count - 1; i >= 0; i--)
                 {
-                    if (GM.CurrentPlayerBody.QuickbeltSlots[i] == null && GM.CurrentPlayerBody.QuickbeltSlots[i].name != GM.CurrentPlayerBody.RightHand.name && GM.CurrentPlayerBody.QuickbeltSlots[i].name != GM.CurrentPlayerBody.LeftHand.name)
+                    if (GM.CurrentPlayerBody.QuickbeltSlots[i] == null)
                     {
                         GM.CurrentPlayerBody.QuickbeltSlots.RemoveAt(i);
                     }
@@ -632,11 +631,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
 
                             foreach (var item in BH_MAGPALM.QBList)
                             {
-                                if (item.name == GM.CurrentPlayerBody.RightHand.name)
+                                if (item != null && item.name == GM.CurrentPlayerBody.RightHand.name)
                                 {
                                     BH_MAGPALM.HandSlots[0] = BH_MAGPALM.QBList.IndexOf(item);
                                 }
-                                if (item.name == GM.CurrentPlayerBody.LeftHand.name)
+                                if (item != null && item.name == GM.CurrentPlayerBody.LeftHand.name)
                                 {
                                     BH_MAGPALM.HandSlots[1] = BH_MAGPALM.QBList.IndexOf(item);
                                 }
