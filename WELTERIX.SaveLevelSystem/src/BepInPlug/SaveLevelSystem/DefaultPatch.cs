@@ -45,9 +45,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
         public class SaveObject_DefaultPatchExternThing : WELTERIX.SaveLevelSystem.SaveObject_BaseSaveObject
         {
             /// <summary>
-            /// Round class values below are the integer value of FireArmRoundClass (GetHashCode on
-            /// an enum gives its underlying value). They are cast back with (FireArmRoundClass)
-            /// when loading.
+            /// Round class values below are the integer value of FireArmRoundClass. They are cast
+            /// back with (FireArmRoundClass) when loading.
             /// </summary>
             [XmlElement]
             public bool RevolvingShotgun_IsLoaded = false;
@@ -290,7 +289,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                     if (!Chamber.IsSpent)
                                     {
                                         //About RoundClass [Total: 263]
-                                        means.RevolvingShotgun_LoadedRoundsClass.Add(Chamber.GetRound().RoundClass.GetHashCode());
+                                        means.RevolvingShotgun_LoadedRoundsClass.Add((int)Chamber.GetRound().RoundClass);
                                     }
                                 }
                             }
@@ -317,7 +316,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                     if ((dbarrel.Chamber.IsFull) && (!dbarrel.Chamber.IsSpent))
                                     {
                                         //About RoundClass [Total: 263]
-                                        means.Derringer_LoadedRoundsClass.Add(dbarrel.Chamber.GetRound().RoundClass.GetHashCode());
+                                        means.Derringer_LoadedRoundsClass.Add((int)dbarrel.Chamber.GetRound().RoundClass);
                                     }
                                 }
                             }
@@ -341,7 +340,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 //About RoundClass [Total: 263]
                                 means.GP25_HasRound = true;
-                                means.GP25_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                                means.GP25_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -386,7 +385,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                 if (!ThisItem.Chamber.IsSpent)
                                 {
                                     means.RGM40_HasRound = true;
-                                    means.RGM40_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                                    means.RGM40_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                                 }
                             }
                         }
@@ -404,7 +403,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             //About RoundClass [Total: 263]
                             means.M203_HasRound = true;
-                            means.M203_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                            means.M203_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                         }
                     }
                     SaveWork = true;
@@ -421,7 +420,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             if (!ThisItem.Chamber.IsSpent)
                             {
                                 means.SimpleLauncher_HasRound = true;
-                                means.SimpleLauncher_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                                means.SimpleLauncher_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -439,7 +438,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             if (!ThisItem.Chamber.IsSpent)
                             {
                                 means.SimpleLauncher2_HasRound = true;
-                                means.SimpleLauncher2_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                                means.SimpleLauncher2_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -456,7 +455,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             //About RoundClass [Total: 263]
                             means.AttachableBreak_HasRound = true;
-                            means.AttachableBreak_LoadedRoundsClass = ThisItem.Chamber.GetRound().RoundClass.GetHashCode();
+                            means.AttachableBreak_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                         }
                     }
                     SaveWork = true;
@@ -485,7 +484,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             if (!ThisItem.Chamber2.IsSpent)
                             {
                                 means.LeverAction_HasRoundInChamber2 = true;
-                                means.LeverAction_Chamber2RoundClass = ThisItem.Chamber2.GetRound().RoundClass.GetHashCode();
+                                means.LeverAction_Chamber2RoundClass = (int)ThisItem.Chamber2.GetRound().RoundClass;
                             }
                         }
                     }
@@ -501,7 +500,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             if (item != null)
                             {
-                                means.LeverAction_LoadedRoundsInMag.Add(item.LR_Class.GetHashCode());
+                                means.LeverAction_LoadedRoundsInMag.Add((int)item.LR_Class);
                             }
                         }
                     }

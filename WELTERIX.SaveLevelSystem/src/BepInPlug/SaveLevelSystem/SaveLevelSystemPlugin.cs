@@ -1104,9 +1104,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 foreach (var ChamberRoundList in FireArm.GetChamberRoundList())
                                 {
-                                    // A hash code is stored for each chamber round; spawning casts
-                                    // these ints straight back to FireArmRoundClass.
-                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add(ChamberRoundList.GetHashCode());
+                                    // The integer value of each chamber round's class is stored;
+                                    // spawning casts these ints straight back to FireArmRoundClass.
+                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)ChamberRoundList);
                                 }
 
                             }
@@ -1132,7 +1132,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                         {
                                             if (item.IsFull)
                                             {
-                                                SaveObj.FireArm_LoadedRoundsInChanmers.Add(item.GetRound().RoundClass.GetHashCode());
+                                                SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)item.GetRound().RoundClass);
                                             }
 
                                         }
@@ -1156,7 +1156,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                             {
                                                 if (item.IsFull)
                                                 {
-                                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add(item.GetRound().RoundClass.GetHashCode());
+                                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)item.GetRound().RoundClass);
                                                 }
 
                                             }
@@ -1182,7 +1182,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                             {
                                                 if (barrel.Chamber.IsFull && !barrel.Chamber.IsSpent)
                                                 {
-                                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add(barrel.Chamber.GetRound().RoundClass.GetHashCode());
+                                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)barrel.Chamber.GetRound().RoundClass);
                                                 }
                                             }
 
@@ -1214,9 +1214,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 if (BulletArray[i] != null)
                                 {
-                                    // Int32.GetHashCode returns the value itself, so this stores
-                                    // the numeric round class that spawning casts back.
-                                    SaveObj.Mag_LoadedRoundsClass.Add(((int)BulletArray[i].LR_Class).GetHashCode());
+                                    // This stores the numeric round class that spawning casts
+                                    // back.
+                                    SaveObj.Mag_LoadedRoundsClass.Add((int)BulletArray[i].LR_Class);
                                 }
                             }
 
@@ -1243,7 +1243,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 if (BulletArray[i] != null)
                                 {
-                                    SaveObj.Mag_LoadedRoundsClass.Add(((int)BulletArray[i].LR_Class).GetHashCode());
+                                    SaveObj.Mag_LoadedRoundsClass.Add((int)BulletArray[i].LR_Class);
                                 }
                             }
 
@@ -1267,7 +1267,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                 {
                                     if (item.IsLoaded && !item.IsSpent)
                                     {
-                                        SaveObj.Mag_LoadedRoundsClass.Add(((int)item.LoadedClass).GetHashCode());
+                                        SaveObj.Mag_LoadedRoundsClass.Add((int)item.LoadedClass);
                                     }
                                 }
                             }
@@ -1318,7 +1318,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                     {
                                         if (Round.ProxyRounds[i] != null)
                                         {
-                                            SaveObj.Round_ProxyRoundClasses.Add(((int)Round.ProxyRounds[i].Class).GetHashCode());
+                                            SaveObj.Round_ProxyRoundClasses.Add((int)Round.ProxyRounds[i].Class);
                                             SaveObj.Round_ProxyRoundIDs.Add(Round.ProxyRounds[i].ObjectWrapper.ItemID);
                                         }
                                     }
