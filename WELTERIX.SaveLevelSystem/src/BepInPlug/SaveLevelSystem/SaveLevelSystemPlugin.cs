@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO;
 
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
-using UnityEngine.Events;
 using FistVR;
 using UnityEngine.SceneManagement;
-using System.Xml.Serialization;
 using Sodalite;
 using Sodalite.Api;
 using System.Reflection;
@@ -78,7 +75,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
             SceneManager.activeSceneChanged += SceneManagerOnactiveSceneChanged;
         }
 
-        private void SceneManagerOnactiveSceneChanged(Scene arg0, Scene arg1)
+        private void SceneManagerOnactiveSceneChanged(Scene OldScene, Scene NewScene)
         {
             // The button is added only once and never in the main menu scene. Because Buttons is a
             // shared list, a second Add would show the button twice.
@@ -88,7 +85,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
             }
             else
             {
-                if (arg1.name!="MainMenu3")
+                if (NewScene.name!="MainMenu3")
                 {
                     WristMenuAPI.Buttons.Add(SLButton);
                 }
@@ -441,9 +438,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     {
                         Vector3 forward = quickbeltSlot.PoseOverride.forward;
                         Vector3 up = quickbeltSlot.PoseOverride.up;
-                        Vector3 outgoingDirection = Vector3.Reflect(forward, quickbeltSlot.transform.right);
-                        Vector3 outgoingDirection2 = Vector3.Reflect(up, quickbeltSlot.transform.right);
-                        quickbeltSlot.PoseOverride.rotation = Quaternion.LookRotation(outgoingDirection, outgoingDirection2);
+                        Vector3 reflectedForward = Vector3.Reflect(forward, quickbeltSlot.transform.right);
+                        Vector3 reflectedUp = Vector3.Reflect(up, quickbeltSlot.transform.right);
+                        quickbeltSlot.PoseOverride.rotation = Quaternion.LookRotation(reflectedForward, reflectedUp);
                     }
                     GM.CurrentPlayerBody.QuickbeltSlots.Add(quickbeltSlot);
                 }
@@ -481,7 +478,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
         public static void ReadObjects(string ModName, string ProfileName, string SceneName, string FileName)
         {
             BetterHands.Configs.RootConfig BH_CONFIG = null;
-            BetterHands.MagPalming.MagPalm BH_MAGPALM = null; ;
+            BetterHands.MagPalming.MagPalm BH_MAGPALM = null;
 
             String SaveRootPath = XMLHelper.CheckConfigFolder("EF\\SLS\\" + ModName + "\\" + ProfileName + "\\" + SceneName + "\\");
             String ValidPath;
@@ -828,12 +825,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
         {
             // Every FVRPhysicalObject in loaded scenes is scanned in one call. The multi-frame
             // path exists to spread this same work over several frames.
-            List<FVRPhysicalObject> pObjectList = FindObjectsOfType<FVRPhysicalObject>().ToList();
             List<FVRPhysicalObject> InQBSObjList = new List<FVRPhysicalObject>();
             List<FVRPhysicalObject> SceneObjList = new List<FVRPhysicalObject>();
 
             //Parse each objects
-            foreach (var pObject in pObjectList)
+            foreach (var pObject in FindObjectsOfType<FVRPhysicalObject>())
             {
                 var Result = IsObjectValid(pObject, SphereOrigin, SphereRadius);
 
@@ -902,7 +898,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 return SaveObj;
             }
 
-            bool TryCatch = false;
+            bool IsComplete = false;
             try
             {
                 //Provide info before parse
@@ -1051,12 +1047,12 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             if (item.AttachmentsList != null)
                             {
-                                foreach (var item2 in item.AttachmentsList)
+                                foreach (var attachment in item.AttachmentsList)
                                 {
-                                    if (item2 != null)
+                                    if (attachment != null)
                                     {
 
-                                        SaveObj.Attachments.Add(GetObjectInfo(item2, IsAuto, TreeLevel + 1, TargetObject));
+                                        SaveObj.Attachments.Add(GetObjectInfo(attachment, IsAuto, TreeLevel + 1, TargetObject));
                                     }
                                 }
                             }
@@ -1102,11 +1098,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             //Set loaded round in Chanmers
                             if (FireArm.GetChamberRoundList() != null)
                             {
-                                foreach (var ChamberRoundList in FireArm.GetChamberRoundList())
+                                foreach (var ChamberRoundClass in FireArm.GetChamberRoundList())
                                 {
                                     // The integer value of each chamber round's class is stored;
                                     // spawning casts these ints straight back to FireArmRoundClass.
-                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)ChamberRoundList);
+                                    SaveObj.FireArm_LoadedRoundsInChanmers.Add((int)ChamberRoundClass);
                                 }
 
                             }
@@ -1235,9 +1231,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     case SaveObject_EquipmentType.FireArmClip:
                         {
                             //Set current all rounds pos in mag
-                            FVRFireArmClip magazine = (FVRFireArmClip)TargetObject;
+                            FVRFireArmClip clip = (FVRFireArmClip)TargetObject;
 
-                            var BulletArray = magazine.LoadedRounds;
+                            var BulletArray = clip.LoadedRounds;
 
                             for (int i = 0; i < BulletArray.Length; i++)
                             {
@@ -1331,7 +1327,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 }
                 // Only a fully completed record is returned. A partly filled one is replaced with
                 // an invalid empty record.
-                TryCatch = true;
+                IsComplete = true;
             }
             catch (Exception e)
             {
@@ -1341,11 +1337,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 Console.WriteLine(e);
                 Console.WriteLine("==========SLS==========");
 
-                TryCatch = false;
+                IsComplete = false;
             }
 
             //Return
-            if (TryCatch)
+            if (IsComplete)
             {
                 return SaveObj;
             }
@@ -1386,16 +1382,16 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 {
                     if (Info.Flags.Count > 0)
                     {
-                        Dictionary<string, string> FlagT = new Dictionary<string, string>();
+                        Dictionary<string, string> FlagDic = new Dictionary<string, string>();
 
                         foreach (var item in Info.Flags)
                         {
                             // Dictionary.Add throws on a duplicate key, which would abort this
                             // object's spawn.
-                            FlagT.Add(item.K, item.V);
+                            FlagDic.Add(item.K, item.V);
                         }
 
-                        pObject.ConfigureFromFlagDic(FlagT);
+                        pObject.ConfigureFromFlagDic(FlagDic);
                     }
                 }
 
@@ -1475,28 +1471,28 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
 
                     case SaveObject_EquipmentType.FireArmClip:
                         {
-                            FVRFireArmClip magazine = (FVRFireArmClip)pObject;
+                            FVRFireArmClip clip = (FVRFireArmClip)pObject;
 
-                            magazine.m_numRounds = 0;
-                            var BulletArray = magazine.LoadedRounds;
+                            clip.m_numRounds = 0;
+                            var BulletArray = clip.LoadedRounds;
                             for (int i = 0; i < BulletArray.Length; i++)
                                 BulletArray[i] = null;
-                            magazine.UpdateBulletDisplay();
+                            clip.UpdateBulletDisplay();
 
                             foreach (var item in Info.Mag_LoadedRoundsClass)
                             {
                                 if (item >= 0)
                                 {
-                                    magazine.AddRound((FireArmRoundClass)item, false, false);
-                                    magazine.IsInfinite = false;
+                                    clip.AddRound((FireArmRoundClass)item, false, false);
+                                    clip.IsInfinite = false;
                                 }
                             }
 
-                            magazine.UpdateBulletDisplay();
+                            clip.UpdateBulletDisplay();
 
                             if (Info.Mag_IsLoaded)
                             {
-                                magazine.Load((FVRFireArm)Parent);
+                                clip.Load((FVRFireArm)Parent);
                             }
 
                             break;
@@ -1537,9 +1533,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 // Parent must be the restored owner that has the same mount layout
                                 // as when the object was saved.
-                                FVRFireArmAttachmentMount Debug_lastAttachmentSelectedMount = Parent.AttachmentMounts[Info.Attachment_MountAttachedTo];
-
-                                Attach.AttachToMount(Debug_lastAttachmentSelectedMount, false);
+                                Attach.AttachToMount(Parent.AttachmentMounts[Info.Attachment_MountAttachedTo], false);
 
                                 //auto self well set
                                 Suppressor sp = Attach as Suppressor;
@@ -1569,20 +1563,20 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                 {
                                     for (int i = 0; i < Info.Round_ProxyRoundClasses.Count; i++)
                                     {
-                                        var PrefabResult2 = IM.OD[Info.Round_ProxyRoundIDs[i]].GetGameObjectAsync();
+                                        var ProxyPrefabResult = IM.OD[Info.Round_ProxyRoundIDs[i]].GetGameObjectAsync();
 
-                                        if (PrefabResult2.Result != null)
+                                        if (ProxyPrefabResult.Result != null)
                                         {
-                                            GameObject SpawnedPrefab2 = UnityEngine.Object.Instantiate<GameObject>(PrefabResult2.Result);
+                                            GameObject SpawnedProxy = UnityEngine.Object.Instantiate<GameObject>(ProxyPrefabResult.Result);
                                             // Proxy prefabs are spawned briefly only to get their
                                             // ObjectWrapper, then deleted. The small offset above
                                             // the neck keeps them from starting inside the player.
-                                            SpawnedPrefab2.transform.position = GM.CurrentPlayerBody.NeckTransform.position + new Vector3(0, 0.05f, 0);
-                                            SpawnedPrefab2.transform.rotation = Quaternion.identity;
+                                            SpawnedProxy.transform.position = GM.CurrentPlayerBody.NeckTransform.position + new Vector3(0, 0.05f, 0);
+                                            SpawnedProxy.transform.rotation = Quaternion.identity;
 
-                                            ((FVRFireArmRound)pObject).AddProxy((FireArmRoundClass)Info.Round_ProxyRoundClasses[i], SpawnedPrefab2.GetComponent<FVRFireArmRound>().ObjectWrapper);
+                                            ((FVRFireArmRound)pObject).AddProxy((FireArmRoundClass)Info.Round_ProxyRoundClasses[i], SpawnedProxy.GetComponent<FVRFireArmRound>().ObjectWrapper);
 
-                                            WorldInteraction.GetInstance().DeletePhysicalObject(SpawnedPrefab2.GetComponent<FVRPhysicalObject>());
+                                            WorldInteraction.GetInstance().DeletePhysicalObject(SpawnedProxy.GetComponent<FVRPhysicalObject>());
                                         }
                                         else
                                         {
