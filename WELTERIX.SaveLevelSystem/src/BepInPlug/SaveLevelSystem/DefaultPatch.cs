@@ -250,7 +250,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
         /// </summary>
         private void InternalGetOneObjectInfo(FVRPhysicalObject TargetObject, int TreeLevel, FVRPhysicalObject ParentObject, bool IsAuto)
         {
-            SaveObject_DefaultPatchExternThing means = new SaveObject_DefaultPatchExternThing();
+            SaveObject_DefaultPatchExternThing entry = new SaveObject_DefaultPatchExternThing();
             if (TargetObject == null)
             {
             }
@@ -261,9 +261,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     return;
                 }
                 // TreeLevel is stored with the entry like the other base save fields.
-                means.Valid = true;
+                entry.Valid = true;
 
-                means.TreeLevel = TreeLevel;
+                entry.TreeLevel = TreeLevel;
 
                 bool SaveWork = false;
 
@@ -276,10 +276,10 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     RevolvingShotgun ThisItem = (RevolvingShotgun)TargetObject;
                     if (ThisItem.CylinderLoaded)
                     {
-                        means.RevolvingShotgun_IsLoaded = true;
+                        entry.RevolvingShotgun_IsLoaded = true;
                         // The cylinder is saved by the item ID of its prefab, so loading can spawn
                         // a matching speedloader from the object dictionary.
-                        means.RevolvingShotgun_CylinderItemID = ThisItem.CylinderPrefab.GetComponent<FVRPhysicalObject>().ObjectWrapper.ItemID;
+                        entry.RevolvingShotgun_CylinderItemID = ThisItem.CylinderPrefab.GetComponent<FVRPhysicalObject>().ObjectWrapper.ItemID;
                         foreach (FVRFireArmChamber Chamber in ThisItem.Chambers)
                         {
                             if (Chamber != null)
@@ -289,7 +289,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                     if (!Chamber.IsSpent)
                                     {
                                         //About RoundClass [Total: 263]
-                                        means.RevolvingShotgun_LoadedRoundsClass.Add((int)Chamber.GetRound().RoundClass);
+                                        entry.RevolvingShotgun_LoadedRoundsClass.Add((int)Chamber.GetRound().RoundClass);
                                     }
                                 }
                             }
@@ -316,7 +316,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                     if ((dbarrel.Chamber.IsFull) && (!dbarrel.Chamber.IsSpent))
                                     {
                                         //About RoundClass [Total: 263]
-                                        means.Derringer_LoadedRoundsClass.Add((int)dbarrel.Chamber.GetRound().RoundClass);
+                                        entry.Derringer_LoadedRoundsClass.Add((int)dbarrel.Chamber.GetRound().RoundClass);
                                     }
                                 }
                             }
@@ -339,8 +339,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             if (!ThisItem.Chamber.IsSpent)
                             {
                                 //About RoundClass [Total: 263]
-                                means.GP25_HasRound = true;
-                                means.GP25_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                                entry.GP25_HasRound = true;
+                                entry.GP25_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -354,19 +354,19 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     if (ThisItem)
                     {
                         //m_isDone(already burned?) is Private Field.
-                        FieldInfo kMemberAge = ThisItem.GetType().GetField("m_isDone", BindingFlags.NonPublic | BindingFlags.Instance);
+                        FieldInfo IsDoneField = ThisItem.GetType().GetField("m_isDone", BindingFlags.NonPublic | BindingFlags.Instance);
                         // m_isDone is read by reflection because it is private; a change in the
                         // game's field name makes GetField return null here.
-                        bool Status = (bool)kMemberAge.GetValue(ThisItem);
+                        bool Status = (bool)IsDoneField.GetValue(ThisItem);
                         if (Status)
                         {
                             //already burned
-                            means.RomanCandle_IsBurned = true;
+                            entry.RomanCandle_IsBurned = true;
                         }
                         else
                         {
                             //don't burned yet
-                            means.RomanCandle_IsBurned = false;
+                            entry.RomanCandle_IsBurned = false;
                         }
                     }
                     SaveWork = true;
@@ -384,8 +384,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             {
                                 if (!ThisItem.Chamber.IsSpent)
                                 {
-                                    means.RGM40_HasRound = true;
-                                    means.RGM40_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                                    entry.RGM40_HasRound = true;
+                                    entry.RGM40_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                                 }
                             }
                         }
@@ -402,8 +402,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         if (!ThisItem.Chamber.IsSpent)
                         {
                             //About RoundClass [Total: 263]
-                            means.M203_HasRound = true;
-                            means.M203_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                            entry.M203_HasRound = true;
+                            entry.M203_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                         }
                     }
                     SaveWork = true;
@@ -419,8 +419,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             if (!ThisItem.Chamber.IsSpent)
                             {
-                                means.SimpleLauncher_HasRound = true;
-                                means.SimpleLauncher_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                                entry.SimpleLauncher_HasRound = true;
+                                entry.SimpleLauncher_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -437,8 +437,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             if (!ThisItem.Chamber.IsSpent)
                             {
-                                means.SimpleLauncher2_HasRound = true;
-                                means.SimpleLauncher2_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                                entry.SimpleLauncher2_HasRound = true;
+                                entry.SimpleLauncher2_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                             }
                         }
                     }
@@ -454,8 +454,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         if (!ThisItem.Chamber.IsSpent)
                         {
                             //About RoundClass [Total: 263]
-                            means.AttachableBreak_HasRound = true;
-                            means.AttachableBreak_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
+                            entry.AttachableBreak_HasRound = true;
+                            entry.AttachableBreak_LoadedRoundsClass = (int)ThisItem.Chamber.GetRound().RoundClass;
                         }
                     }
                     SaveWork = true;
@@ -483,8 +483,8 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             //you can't serialize fie arm round
                             if (!ThisItem.Chamber2.IsSpent)
                             {
-                                means.LeverAction_HasRoundInChamber2 = true;
-                                means.LeverAction_Chamber2RoundClass = (int)ThisItem.Chamber2.GetRound().RoundClass;
+                                entry.LeverAction_HasRoundInChamber2 = true;
+                                entry.LeverAction_Chamber2RoundClass = (int)ThisItem.Chamber2.GetRound().RoundClass;
                             }
                         }
                     }
@@ -500,7 +500,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         {
                             if (item != null)
                             {
-                                means.LeverAction_LoadedRoundsInMag.Add((int)item.LR_Class);
+                                entry.LeverAction_LoadedRoundsInMag.Add((int)item.LR_Class);
                             }
                         }
                     }
@@ -519,11 +519,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                 {
                     if (IsAuto)
                     {
-                        Auto_ForSaveItem.Items.Add(means);
+                        Auto_ForSaveItem.Items.Add(entry);
                     }
                     else
                     {
-                        ForSaveItem.Items.Add(means);
+                        ForSaveItem.Items.Add(entry);
                     }
                 }
             }
@@ -540,10 +540,10 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
             // object is then left as spawned.
             if (ForSpawnItem.Items.Count > 0)
             {
-                SaveObject_DefaultPatchExternThing stuff = ForSpawnItem.Items[0];
+                SaveObject_DefaultPatchExternThing entry = ForSpawnItem.Items[0];
                 // An entry with Valid false is never removed, so each later object keeps seeing
                 // this same front entry.
-                if (stuff.Valid)
+                if (entry.Valid)
                 {
                     #region RevolvingShotgun
                     // The cylinder is rebuilt by spawning a speedloader from the saved item ID,
@@ -552,14 +552,14 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     if (TargetObject is RevolvingShotgun)
                     {
                         RevolvingShotgun RevolvingShotgun = (RevolvingShotgun)TargetObject;
-                        if (stuff.RevolvingShotgun_IsLoaded)
+                        if (entry.RevolvingShotgun_IsLoaded)
                         {
                             //読み込みタスクの作成
-                            AnvilCallback<GameObject> temp = FistVR.IM.OD[stuff.RevolvingShotgun_CylinderItemID].GetGameObjectAsync();
+                            AnvilCallback<GameObject> CylinderPrefabResult = FistVR.IM.OD[entry.RevolvingShotgun_CylinderItemID].GetGameObjectAsync();
                             // Result is read right away, so the async load has to have finished
                             // already for the spawn to work.
-                            GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(temp.Result);
-                            Speedloader Cylinder = gameObject.GetComponent<Speedloader>();
+                            GameObject CylinderObject = UnityEngine.Object.Instantiate<GameObject>(CylinderPrefabResult.Result);
+                            Speedloader Cylinder = CylinderObject.GetComponent<Speedloader>();
                             //init chambers
                             foreach (SpeedloaderChamber item in Cylinder.Chambers)
                             {
@@ -568,9 +568,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                             }
                             // Rounds go into the first chambers in order, matching the packed list
                             // saved earlier.
-                            for (int i = 0; i < stuff.RevolvingShotgun_LoadedRoundsClass.Count; i++)
+                            for (int i = 0; i < entry.RevolvingShotgun_LoadedRoundsClass.Count; i++)
                             {
-                                Cylinder.Chambers[i].Load((FireArmRoundClass)stuff.RevolvingShotgun_LoadedRoundsClass[i], false);
+                                Cylinder.Chambers[i].Load((FireArmRoundClass)entry.RevolvingShotgun_LoadedRoundsClass[i], false);
                                 Cylinder.Chambers[i].UpdateViz();
                             }
                             RevolvingShotgun.LoadCylinder(Cylinder);
@@ -585,19 +585,19 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     if (TargetObject is Derringer)
                     {
                         Derringer Derringer = (Derringer)TargetObject;
-                        if (stuff.Derringer_LoadedRoundsClass != null)
+                        if (entry.Derringer_LoadedRoundsClass != null)
                         {
-                            if (stuff.Derringer_LoadedRoundsClass.Count > 0)
+                            if (entry.Derringer_LoadedRoundsClass.Count > 0)
                             {
                                 // Barrel i gets saved round i. Each barrel is emptied right before
                                 // its new round is set; barrels past the saved count are left
                                 // untouched.
-                                for (int i = 0; i < stuff.Derringer_LoadedRoundsClass.Count; i++)
+                                for (int i = 0; i < entry.Derringer_LoadedRoundsClass.Count; i++)
                                 {
                                     Derringer.Barrels[i].Chamber.Unload();
                                     // Round prefabs are looked up by the weapon's own RoundType
                                     // plus the saved class.
-                                    FVRFireArmRound component = AM.GetRoundSelfPrefab(Derringer.RoundType, (FireArmRoundClass)stuff.Derringer_LoadedRoundsClass[i]).GetGameObject().GetComponent<FVRFireArmRound>();
+                                    FVRFireArmRound component = AM.GetRoundSelfPrefab(Derringer.RoundType, (FireArmRoundClass)entry.Derringer_LoadedRoundsClass[i]).GetGameObject().GetComponent<FVRFireArmRound>();
                                     Derringer.Barrels[i].Chamber.SetRound(component, false);
                                 }
                             }
@@ -611,9 +611,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     if (TargetObject.GetComponent<GP25>() != null)
                     {
                         GP25 ThisItem = TargetObject.GetComponent<GP25>();
-                        if (stuff.GP25_HasRound)
+                        if (entry.GP25_HasRound)
                         {
-                            FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.GP25_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                            FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.GP25_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                             if (component != null)
                             {
                                 ThisItem.Chamber.SetRound(component, false);
@@ -629,13 +629,13 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
 
                         // An unburned candle needs nothing, since a freshly spawned one starts
                         // unburned.
-                        if (stuff.RomanCandle_IsBurned)
+                        if (entry.RomanCandle_IsBurned)
                         {
                             //m_isDone(already burned?) is Private Field.
-                            FieldInfo kMemberAge = ThisItem.GetType().GetField("m_isDone", BindingFlags.NonPublic | BindingFlags.Instance);
+                            FieldInfo IsDoneField = ThisItem.GetType().GetField("m_isDone", BindingFlags.NonPublic | BindingFlags.Instance);
                             // Marks the candle as done and removes the fuse so it shows as already
                             // burned.
-                            kMemberAge.SetValue(ThisItem, true);
+                            IsDoneField.SetValue(ThisItem, true);
                             UnityEngine.Object.DestroyObject(ThisItem.Fuse);
                         }
                         else
@@ -651,9 +651,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         RGM40 ThisItem = (RGM40)TargetObject;
                         if (ThisItem != null)
                         {
-                            if (stuff.RGM40_HasRound)
+                            if (entry.RGM40_HasRound)
                             {
-                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.RGM40_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.RGM40_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                                 if (component != null)
                                 {
                                     ThisItem.Chamber.SetRound(component, false);
@@ -669,9 +669,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         M203 ThisItem = TargetObject.GetComponent<M203>();
                         if (ThisItem != null)
                         {
-                            if (stuff.M203_HasRound)
+                            if (entry.M203_HasRound)
                             {
-                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.M203_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.M203_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                                 if (component != null)
                                 {
                                     ThisItem.Chamber.SetRound(component, false);
@@ -687,9 +687,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         SimpleLauncher ThisItem = (SimpleLauncher)TargetObject;
                         if (ThisItem != null)
                         {
-                            if (stuff.SimpleLauncher_HasRound)
+                            if (entry.SimpleLauncher_HasRound)
                             {
-                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.SimpleLauncher_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.SimpleLauncher_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                                 if (component != null)
                                 {
                                     ThisItem.Chamber.SetRound(component, false);
@@ -705,9 +705,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                         SimpleLauncher2 ThisItem = (SimpleLauncher2)TargetObject;
                         if (ThisItem != null)
                         {
-                            if (stuff.SimpleLauncher2_HasRound)
+                            if (entry.SimpleLauncher2_HasRound)
                             {
-                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.SimpleLauncher2_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                                FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.SimpleLauncher2_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                                 if (component != null)
                                 {
                                     ThisItem.Chamber.SetRound(component, false);
@@ -721,9 +721,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     if (TargetObject.GetComponent<AttachableBreakActions>() != null)
                     {
                         AttachableBreakActions ThisItem = TargetObject.GetComponent<AttachableBreakActions>();
-                        if (stuff.AttachableBreak_HasRound)
+                        if (entry.AttachableBreak_HasRound)
                         {
-                            FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)stuff.AttachableBreak_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                            FVRFireArmRound component = AM.GetRoundSelfPrefab(ThisItem.RoundType, (FireArmRoundClass)entry.AttachableBreak_LoadedRoundsClass).GetGameObject().GetComponent<FVRFireArmRound>();
                             ThisItem.Chamber.SetRound(component, false);
                         }
                         BreakFlag = true;
@@ -744,11 +744,11 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                     {
                         LeverActionFirearm LeverAction_Base = (LeverActionFirearm)TargetObject;
                         //ver True1.32.0
-                        if (stuff.LeverAction_HasRoundInChamber2)
+                        if (entry.LeverAction_HasRoundInChamber2)
                         {
                             if (LeverAction_Base.Chamber2 != null)
                             {
-                                FVRFireArmRound component = AM.GetRoundSelfPrefab(LeverAction_Base.RoundType, (FireArmRoundClass)stuff.LeverAction_Chamber2RoundClass).GetGameObject().GetComponent<FVRFireArmRound>();
+                                FVRFireArmRound component = AM.GetRoundSelfPrefab(LeverAction_Base.RoundType, (FireArmRoundClass)entry.LeverAction_Chamber2RoundClass).GetGameObject().GetComponent<FVRFireArmRound>();
                                 if (component != null)
                                 {
                                     LeverAction_Base.Chamber2.SetRound(component, false);
@@ -758,9 +758,9 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
 
                         // The magazine is only touched when rounds were saved, so an empty saved
                         // magazine leaves the spawned one as it is.
-                        if (stuff.LeverAction_LoadedRoundsInMag != null)
+                        if (entry.LeverAction_LoadedRoundsInMag != null)
                         {
-                            if (stuff.LeverAction_LoadedRoundsInMag.Count > 0)
+                            if (entry.LeverAction_LoadedRoundsInMag.Count > 0)
                             {
                                 //Mag or external one(Spencer etc.)
                                 FVRFireArmMagazine magazine = LeverAction_Base.GetComponentInChildren<FVRFireArmMagazine>();
@@ -775,7 +775,7 @@ namespace WELTERIX.BepInPlug.SaveLevelSystem
                                 }
                                 magazine.UpdateBulletDisplay();
 
-                                foreach (int item in stuff.LeverAction_LoadedRoundsInMag)
+                                foreach (int item in entry.LeverAction_LoadedRoundsInMag)
                                 {
                                     // Negative values are skipped, so -1 never becomes a round.
                                     if (item >= 0)
