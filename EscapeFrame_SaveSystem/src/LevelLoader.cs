@@ -13,15 +13,15 @@ public class LevelLoader : MonoBehaviour {
 	[HideInInspector]
 	public int CurrentSelectedLevelIndex = -1;
 	private bool IsInHideOut = false;
-	private float t = 0;
+	private float timer = 0;
 	private bool doonce = false;
 
 	private void Update()	{
 		if (!doonce)	{
-			t += Time.deltaTime;
+			timer += Time.deltaTime;
 			// Waits about 0.75 s of frames before reading game state, then runs once; doonce keeps
 			// the buttons from being added again.
-			if (t > 0.75f)	{
+			if (timer > 0.75f)	{
 				IsInHideOut = EFGameManager.IsInHideOut;
 				BattleFieldLevels = EFGameManager.GetBattleFieldLevelList();
 				HideOutLevels = EFGameManager.GetHideOutLevelList();

@@ -7,21 +7,21 @@ using UnityEngine.UI;
 public class SavePanelScript : MonoBehaviour {
 	public Text LevelName;
 	public Text ToggleAutoSaveButtonText;
-	private float t = 0;
-	private float f = 0.15f;
+	private float timer = 0;
+	private float Frequency = 0.15f;
 
 	void Start() {
 		LevelName.text = WorldInteraction.GetInstance().GetCurrentLevelName();
 	}
 	void Update() {
-		t += Time.deltaTime;
-		// Polls every 0.15 s rather than every frame; subtracting f keeps the leftover time so the
-		// period doesn't drift.
-		if (t > f)	{
+		timer += Time.deltaTime;
+		// Polls every 0.15 s rather than every frame; subtracting Frequency keeps the leftover time
+		// so the period doesn't drift.
+		if (timer > Frequency)	{
 			LevelName.text = WorldInteraction.GetInstance().GetCurrentLevelName();
 			// Red means autosave is off, green means on.
 			ToggleAutoSaveButtonText.color = SaveLevelSystemPlugin.GetAutoSaveStat() == false ? Color.red : Color.green;
-			t -= f;
+			timer -= Frequency;
 		}
 	}
 	/// <summary>
@@ -35,15 +35,15 @@ public class SavePanelScript : MonoBehaviour {
 			SaveLevelSystemPlugin.SetAutoSaveProperty(true, true, false, 10, "SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave", true, true, 4000f);
 	}
 	public void readautosave()	{
-		string d = "";
-		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave", out d))
+		string SavedFilePath = "";
+		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave", out SavedFilePath))
 			SaveLevelSystemPlugin.ReadObjects("SystemDebug", "DefaultProfile", WorldInteraction.GetInstance().GetCurrentLevelName(), "AutoSave");
 	}
 	public void readoldfile()	{
-		string d = "";
+		string SavedFilePath = "";
 		// This reads by the active scene name, not by GetCurrentLevelName, so it only finds a
 		// "WristSave" file stored under the scene's name.
-		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave", out d))
+		if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave", out SavedFilePath))
 			SaveLevelSystemPlugin.ReadObjects("SystemDebug", "DefaultProfile", SceneManager.GetActiveScene().name, "WristSave");
 	}
 }

@@ -51,15 +51,13 @@ namespace WELTERIX.SaveLevelSystem {
 		}
 
 		public void RefreshMyStat()	{	
-			string d = "";
-			// When the save is valid, d holds the file path, and its last write time is shown as
-			// the save date.
-			if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", IsPlayerOnly == false ? LevelName : "PlayerSuitSavedFiles", slotname, out d))	{
+			string SavedFilePath = "";
+			// When the save is valid, SavedFilePath holds the file path, and its last write time is
+			// shown as the save date.
+			if (SaveLevelSystemPlugin.IsSavedFileValid("SystemDebug", "DefaultProfile", IsPlayerOnly == false ? LevelName : "PlayerSuitSavedFiles", slotname, out SavedFilePath))	{
 				SlotName.color = Color.green;
 				ReadButton.SetActive(true);
-				FileInfo f = new FileInfo(d);
-				System.DateTime t = f.LastWriteTime;
-				Date.text = t.ToString();
+				Date.text = new FileInfo(SavedFilePath).LastWriteTime.ToString();
 			}
 			else	{
 				SlotName.color = Color.red;
