@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using EF.Essential.Tools;
 using FistVR;
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using WELTERIX.BepInPlug.EFThread;
 using WELTERIX.SaveLevelSystem;

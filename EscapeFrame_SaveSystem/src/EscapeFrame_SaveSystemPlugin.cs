@@ -1,9 +1,6 @@
 using System.IO;
 using System.Reflection;
 using BepInEx;
-using WELTERIX.BepInPlug.GameManager;
-using WELTERIX.BepInPlug.SaveLevelSystem;
-using OtherLoader;
 
 [BepInPlugin("Ax.EscapeFrame_SaveSystem", "EscapeFrame_SaveSystem", "1.0.5")]
 [BepInDependency("h3vr.otherloader", "1.1.5")]
@@ -13,7 +10,7 @@ public class EscapeFrame_SaveSystemPlugin : BaseUnityPlugin	{
 	/// <summary>
 	/// Uses the folder that holds this plugin's DLL, so the assets must sit next to it.
 	/// </summary>
-	private static readonly string BasePath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+	private static readonly string BasePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 	/// <summary>
 	/// Registers the asset bundle on Awake so OtherLoader can load it.
 	/// </summary>

@@ -1,5 +1,4 @@
 using Atlas;
-using WELTERIX.BepInPlug.GameManager;
 using UnityEngine;
 using UnityEngine.UI;
 

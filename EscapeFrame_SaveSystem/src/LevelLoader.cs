@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Atlas;
 using WELTERIX.BepInPlug.GameManager;
 using UnityEngine;
-using UnityEngine.UI;
 
 public class LevelLoader : MonoBehaviour {
 	public List<CustomSceneInfo> HideOutLevels;

@@ -1,4 +1,3 @@
-using FistVR;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
